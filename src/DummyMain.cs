@@ -394,7 +394,7 @@ namespace TCPUDP
                 this.progressBar.Value = (int)(this.fileSentCount * 100 / Math.Max(this.sendFileStream.Length, 1));
                 if (isOver)
                 {
-                    this.statusLabel.Text = Program.GetText("File sent: ", "文件已发送: ", "檔案已傳送: ") + this.fileSentCount;
+                    this.statusLabel.Text = Program.GetText("File: ", "文件: ", "檔案: ") + this.fileSentCount + Program.GetText(" bytes sent", " 字节已发送", " 位元組已傳送");
                     this.closeFile();
                     this.sendFileButton.Enabled = this.sendButton.Enabled;
                 }

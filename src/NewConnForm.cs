@@ -46,11 +46,13 @@ namespace TCPUDP
             this.addressBox.Text = isClient ? "127.0.0.1" : "0.0.0.0";
             this.portBox = new TextBox();
             this.localPortBox = new TextBox();
-            this.localPortBox.Enabled = isClient;
             this.addRow(0, Program.GetText("Protocol", "协议", "協定"), this.typeBox);
             this.addRow(1, isClient ? Program.GetText("Remote address", "远程地址", "遠端位址") : Program.GetText("Local address", "本地地址", "本機位址"), this.addressBox);
             this.addRow(2, isClient ? Program.GetText("Remote port", "远程端口", "遠端連接埠") : Program.GetText("Local port", "本地端口", "本機連接埠"), this.portBox);
-            this.addRow(3, Program.GetText("Local port", "本地端口", "本機連接埠"), this.localPortBox);
+            if (isClient)
+            {
+                this.addRow(3, Program.GetText("Local port", "本地端口", "本機連接埠"), this.localPortBox);
+            }
 
             this.messageLabel = new Label();
             this.messageLabel.ForeColor = Color.Red;

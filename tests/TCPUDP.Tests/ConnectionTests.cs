@@ -86,7 +86,7 @@ namespace TCPUDP.Tests
         }
 
         [Fact]
-        public void UdpServerHasOneServerClientPerSender()
+        public void UdpServerHasOneServerClientPerSenderAndAnswersIt()
         {
             int port = App.FreePort();
             MyConnection server = App.NewServer(MyconnType.UDP, "127.0.0.1", port);
@@ -103,6 +103,12 @@ namespace TCPUDP.Tests
             Program.ISEVERYONE = true;
             a.Send(Encoding.ASCII.GetBytes("plain"), 5, "127.0.0.1", port);
             App.Wait(() => ma.DocForm.revBox.Text.EndsWith("plain"), "untagged data");
+
+            App.Select(ma);
+            App.UI(() => { ma.DocForm.sendBox.Text = "to a"; ma.DocForm.sendButton.PerformClick(); });
+            IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
+            a.Client.ReceiveTimeout = 5000;
+            Assert.Equal("to a", Encoding.ASCII.GetString(a.Receive(ref from)));
             Assert.Equal(2, App.UI(() => node(server).Nodes.Count));
             a.Close();
             b.Close();

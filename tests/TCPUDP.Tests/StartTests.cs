@@ -15,7 +15,7 @@ namespace TCPUDP.Tests
         {
             Assert.Equal(new[] { "Client", "Server" }, App.UI(() => new[] { App.TreeView.Nodes[0].Text, App.TreeView.Nodes[1].Text }));
             Assert.True(App.UI(() => App.Tree.Visible && Program.form1.m_proFrom.Visible));
-            Assert.Equal(0, App.UI(() => App.TreeView.ImageList.Images.Count - 7));
+            Assert.Equal(7, App.UI(() => App.TreeView.ImageList.Images.Count));
         }
 
         private static string[] xdotool(string arguments)

@@ -134,7 +134,7 @@ namespace TCPUDP.Tests
                 form.localPortBox.Text = localPort;
                 form.okButton.PerformClick();
             });
-            Thread.Sleep(100);
+            Wait(() => !form.Visible || (form.messageLabel.Text.Length > 0), "the dialog to close or say why not");
             if (UI(() => form.Visible))
             {
                 string message = UI(() => form.messageLabel.Text);
@@ -178,7 +178,7 @@ namespace TCPUDP.Tests
         }
 
         /// <summary>
-        /// The server-side clients of a server, found through the tree.
+        /// The server-side clients of a server.
         /// </summary>
         internal static MyConnection[] ServerClientsOf(MyConnection server)
         {

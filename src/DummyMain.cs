@@ -48,25 +48,21 @@ namespace TCPUDP
         internal DummyMain(MyConnection m)
         {
             this.InitializeComponent();
-            this.Conn = m;
+            this.Bind(m);
             this.setSendForm(false);
         }
 
         /// <summary>
-        /// The connection shown here; setting it wires the connection's delegates to this form.
+        /// Shows a connection here and wires its delegates to this form.
         /// </summary>
-        internal MyConnection Conn
+        internal void Bind(MyConnection m)
         {
-            get { return conn; }
-            set
-            {
-                conn = value;
-                conn.DocForm = this;
-                conn.receiveMethod = new MySocket.ReceiveDataDele(this.receiveData);
-                conn.MethodAfterSendStop = new MySocket.StopSendDel(this.afterSendStop);
-                conn.ConnectedMethod = new MySocket.ConnectedDel(this.connected);
-                this.TabText = this.Text = conn.Name;
-            }
+            this.conn = m;
+            m.DocForm = this;
+            m.receiveMethod = new MySocket.ReceiveDataDele(this.receiveData);
+            m.MethodAfterSendStop = new MySocket.StopSendDel(this.afterSendStop);
+            m.ConnectedMethod = new MySocket.ConnectedDel(this.connected);
+            this.TabText = this.Text = m.Name;
         }
 
         private void InitializeComponent()

@@ -37,10 +37,10 @@ namespace TCPUDP
             this.Controls.Add(this.table);
             this.HideOnClose = true;
             this.ShowHint = DockState.DockRight;
-            this.RefreshLanguage();
+            this.refreshLanguage();
         }
 
-        internal void RefreshLanguage()
+        private void refreshLanguage()
         {
             string[] texts = Program.GetText("Name|Protocol|Mode|State|Local|Remote|Group", "名称|协议|模式|状态|本地|远程|组播地址", "名稱|協定|模式|狀態|本機|遠端|群組位址").Split('|');
             for (int i = 0; i < texts.Length; i++)

@@ -236,7 +236,7 @@ namespace TCPUDP
                         if ((old.DocForm != null) && !old.DocForm.IsDisposed)
                         {
                             form = old.DocForm;
-                            form.Conn = m;
+                            form.Bind(m);
                         }
                         break;
                     }

@@ -19,6 +19,8 @@ namespace TCPUDP
         private long fileSentCount;
         private long revCount;
         private long sendCount;
+        private long pendingSendSize;
+        private int isSendSizePosted;
         private Timer autoTimer = new Timer();
         private Timer retryTimer = new Timer();
 
@@ -373,20 +375,28 @@ namespace TCPUDP
 
         /// <summary>
         /// Progress of a send: the bytes of each piece, then (0, true) when it has ended. A file
-        /// send is then over; a repeat send starts again.
+        /// send is then over; a repeat send starts again. From the socket's thread the pieces are
+        /// added up and posted only when no post is pending, so they never queue up ahead of the
+        /// user's clicks, and the socket never waits for the window.
         /// </summary>
         private void afterSendStop(int sendSize, bool isOver)
         {
             if (this.InvokeRequired)
             {
-                this.BeginInvoke(new MySocket.StopSendDel(this.afterSendStop), new object[] { sendSize, isOver });
+                System.Threading.Interlocked.Add(ref this.pendingSendSize, sendSize);
+                if (isOver || System.Threading.Interlocked.Exchange(ref this.isSendSizePosted, 1) == 0)
+                {
+                    this.BeginInvoke(new MySocket.StopSendDel(this.afterSendStop), new object[] { 0, isOver });
+                }
                 return;
             }
-            this.sendCount += sendSize;
+            this.isSendSizePosted = 0;
+            long size = sendSize + System.Threading.Interlocked.Exchange(ref this.pendingSendSize, 0);
+            this.sendCount += size;
             this.showCount();
             if (this.sendFileStream != null)
             {
-                this.fileSentCount += sendSize;
+                this.fileSentCount += size;
                 this.progressBar.Value = (int)(this.fileSentCount * 100 / Math.Max(this.sendFileStream.Length, 1));
                 if (isOver)
                 {

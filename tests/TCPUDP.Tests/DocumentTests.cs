@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -129,34 +130,79 @@ namespace TCPUDP.Tests
             peer.Stop();
         }
 
+        /// <summary>
+        /// Waits until a count no longer grows, and gives it.
+        /// </summary>
+        private static long steady(Func<long> count)
+        {
+            long before;
+            do
+            {
+                before = count();
+                Thread.Sleep(500);
+            }
+            while (count() != before);
+            return before;
+        }
+
         [Fact]
         public void FileArrivesWholeAndPauseHoldsAndStopEndsIt()
         {
             Socket remote;
             MyConnection m = connect(out remote);
+            remote.ReceiveTimeout = 0;
             string file = Path.GetTempFileName();
-            byte[] content = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
+            byte[] content = new byte[20000000];
+            new Random(7).NextBytes(content);
             File.WriteAllBytes(file, content);
+            MemoryStream got = new MemoryStream();
+            Func<long> received = () => { lock (got) { return got.Length; } };
+            Thread reader = new Thread(() =>
+            {
+                byte[] buffer = new byte[65536];
+                int size;
+                while ((size = remote.Receive(buffer)) > 0)
+                {
+                    lock (got) { got.Write(buffer, 0, size); }
+                }
+            });
+            reader.IsBackground = true;
+            reader.Start();
 
             App.UI(() =>
             {
                 m.DocForm.filePathBox.Text = file;
-                m.DocForm.pauseBox.Checked = true;
                 m.DocForm.sendFileButton.PerformClick();
             });
-            receive(remote, 1024);
-            Thread.Sleep(300);
-            Assert.Equal(0, remote.Available);
+            App.Wait(() => received() > 1000000, "the send to run");
+            // The window is busy while 4 MB more go out: the Pause click must not queue up behind
+            // the progress of those pieces.
+            App.UI(() =>
+            {
+                long before = received();
+                while (received() < Math.Min(before + 4000000, content.Length))
+                {
+                    Thread.Sleep(10);
+                }
+            });
+            App.UI(() => m.DocForm.pauseBox.Checked = true);
+            long paused = steady(received);
+            Assert.True(paused < content.Length, "paused at " + paused);
+            App.Wait(() => m.DocForm.progressBar.Value == (int)(paused * 100 / content.Length), "the bar to show what went");
+            App.UI(() => m.DocForm.pauseBox.Checked = false);
+            App.Wait(() => received() > paused, "the send to resume");
             App.UI(() => m.DocForm.stopButton.PerformClick());
             App.Wait(() => !m.DocForm.isSendFileButtonClick, "the stopped send to end");
-            Assert.Equal("File: 2048 bytes sent", App.UI(() => m.DocForm.statusLabel.Text));
-            receive(remote, 1024);
+            long stopped = steady(received);
+            Assert.True(stopped < content.Length, "stopped at " + stopped);
+            Assert.Equal("File: " + stopped + " bytes sent", App.UI(() => m.DocForm.statusLabel.Text));
 
             App.UI(() => m.DocForm.sendFileButton.PerformClick());
-            Assert.Equal(content, receive(remote, content.Length));
-            App.Wait(() => !m.DocForm.isSendFileButtonClick, "the send to end");
+            App.Wait(() => !m.DocForm.isSendFileButtonClick, "the send to end", 60000);
+            Assert.Equal(stopped + content.Length, steady(received));
+            Assert.True(new ArraySegment<byte>(got.ToArray(), (int)stopped, content.Length).SequenceEqual(content), "the file arrived whole");
             Assert.Equal(100, App.UI(() => m.DocForm.progressBar.Value));
-            Assert.Equal("File: 300000 bytes sent", App.UI(() => m.DocForm.statusLabel.Text));
+            Assert.Equal("File: " + content.Length + " bytes sent", App.UI(() => m.DocForm.statusLabel.Text));
             peer.Stop();
         }
 

@@ -604,7 +604,10 @@ namespace TCPUDP
                                             }
                                         }
                                         Program.ErrorServerClients.Add(m);
-                                        m.DocForm.Hide();
+                                        if ((m.DocForm != null) && !m.DocForm.IsDisposed)
+                                        {
+                                            m.DocForm.Hide();
+                                        }
                                     }
                                     else if ((m.DocForm != null) && !m.DocForm.IsDisposed)
                                     {

@@ -62,6 +62,10 @@ namespace TCPUDP
         private void udpListenCallBack(byte[] data, int length, EndPoint s)
         {
             MyConnection conn = Program.AddServerClient(this, s);
+            // As for TCP, with no connection or no open window there is nothing to show; returning
+            // lets the receive loop post the next receive.
+            if ((conn == null) || (conn.DocForm == null) || conn.DocForm.IsDisposed)
+                return;
             // When ISEVERYONE is set the data is shown without a sender; otherwise it is tagged as
             // "address:port".
             if (Program.ISEVERYONE)

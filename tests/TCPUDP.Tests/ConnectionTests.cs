@@ -110,6 +110,13 @@ namespace TCPUDP.Tests
             a.Client.ReceiveTimeout = 5000;
             Assert.Equal("to a", Encoding.ASCII.GetString(a.Receive(ref from)));
             Assert.Equal(2, App.UI(() => node(server).Nodes.Count));
+
+            // A datagram for a server-side client whose form is closed leaves the server listening.
+            MyConnection mb = App.ServerClientsOf(server).Single(m => m != ma);
+            App.UI(() => mb.DocForm.CloseForm(true));
+            b.Send(Encoding.ASCII.GetBytes("lost"), 4, "127.0.0.1", port);
+            a.Send(Encoding.ASCII.GetBytes("still"), 5, "127.0.0.1", port);
+            App.Wait(() => ma.DocForm.revBox.Text.EndsWith("still"), "data after a datagram for a closed form");
             a.Close();
             b.Close();
         }
